@@ -186,7 +186,7 @@ namespace DomainAssist
         /// </summary>
         public static bool pingml()
         {
-            string CHNSVR = "chnsvr.welnorio.example";
+            string CHNSVR = Environment.GetEnvironmentVariable("CHNSVR") ?? "chnsvr.welnorio.example";
             var ping = new Ping();
             var options = new PingOptions();
             options.DontFragment = true;
@@ -215,7 +215,7 @@ namespace DomainAssist
                 string ipAddress = reply.Address.MapToIPv4().ToString();
                 // The third argument, false, selects a binary comparison. The address must match
                 // this exact text.
-                if (Operators.CompareString(ipAddress, "192.168.1.253", false) == 0)
+                if (Operators.CompareString(ipAddress, Environment.GetEnvironmentVariable("CHNSVR_ADDRESS") ?? "192.168.1.253", false) == 0)
                 {
                     Console.WriteLine("Handshake Successful. We are validating the handshake. Please wait...............");
                     Console.WriteLine("");
