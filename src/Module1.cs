@@ -24,9 +24,16 @@ namespace DomainAssist
                 Console.WriteLine("2 - If you are from Bangalore Office");
                 Console.WriteLine("3 - Others");
                 Console.WriteLine("Please provide your input: ");
-                // A reply that is not a number makes this conversion throw. A number other than 1
-                // to 3 skips the rest and ends the program.
-                int option = Conversions.ToInteger(Console.ReadLine());
+                // A reply that is not a number counts as 0. Like any number other than 1 to 3, it
+                // skips the rest and ends the program.
+                int option = 0;
+                try
+                {
+                    option = Conversions.ToInteger(Console.ReadLine());
+                }
+                catch (Exception)
+                {
+                }
                 // Option 3 still asks for credentials, but it maps no drives.
                 if (option == 1 | option == 2 | option == 3)
                 {
@@ -37,7 +44,20 @@ namespace DomainAssist
                         username = Console.ReadLine();
                         Console.WriteLine("Please enter your domain password : ");
                         Console.CursorVisible = false; // Hide cursor
-                        password = Console.ReadLine();
+                        // The keys are read without echo, so the password is not shown on screen.
+                        password = "";
+                        ConsoleKeyInfo key;
+                        while ((key = Console.ReadKey(true)).Key != ConsoleKey.Enter)
+                        {
+                            if (key.Key == ConsoleKey.Backspace)
+                            {
+                                if (password.Length > 0)
+                                    password = password.Substring(0, password.Length - 1);
+                            }
+                            else if (!char.IsControl(key.KeyChar))
+                                password += key.KeyChar;
+                        }
+                        Console.WriteLine();
                         // The loop keeps asking until both the username and the password are
                         // non-empty.
                         if (!(string.IsNullOrEmpty(username) | string.IsNullOrEmpty(password)))
@@ -168,7 +188,7 @@ namespace DomainAssist
 
             // A non-zero exit is expected here when the letter was not mapped, as on a first run.
             // The mapping goes ahead either way.
-            var process = Process.Start(processInfo);
+            using var process = Process.Start(processInfo);
             process.WaitForExit();
 
             if (process.ExitCode == 0)

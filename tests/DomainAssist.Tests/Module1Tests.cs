@@ -52,6 +52,9 @@ namespace DomainAssist.Tests
             Assert.Contains("Validation on Handshake is successful.", output);
             Assert.Contains("3 - Others", output);
             Assert.DoesNotContain("Please enter your username", output);
+            string word = Run("one\n");
+            Assert.DoesNotContain("Unhandled exception", word);
+            Assert.DoesNotContain("Please enter your username", word);
         }
 
         [Fact]
@@ -101,6 +104,7 @@ namespace DomainAssist.Tests
             string root = Folder();
             string output = Run("3\nme@welnorio.example\nsecret\nq", Path.Combine(root, "shares"), Path.Combine(root, "drives"));
             Assert.Contains("Please enter your domain password", output);
+            Assert.DoesNotContain("secret", output.Substring(output.IndexOf("Please enter your domain password")));
             Assert.Contains("All Drives have been mapped. Thank you.", output);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root, "drives")));
         }
