@@ -15,7 +15,7 @@ namespace DomainAssist
             Console.WriteLine("=======================================================");
             Console.WriteLine("This script will assit in setting up an environment in your system to access WelnoRio Network in secured way.");
             Console.WriteLine("");
-            if (pingml())
+            if (PingServer())
             {
                 Console.WriteLine("Validation on Handshake is successful.");
                 Console.WriteLine("=======================================");
@@ -204,7 +204,7 @@ namespace DomainAssist
         /// Returns true only when the host name answers and the reply comes from the expected IPv4
         /// address. A name that resolves elsewhere counts as a failure.
         /// </summary>
-        public static bool pingml()
+        public static bool PingServer()
         {
             string CHNSVR = Environment.GetEnvironmentVariable("CHNSVR") ?? "chnsvr.welnorio.example";
             var ping = new Ping();
