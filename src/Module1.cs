@@ -35,7 +35,7 @@ namespace DomainAssist
                 {
                 }
                 // Option 3 still asks for credentials, but it maps no drives.
-                if (option == 1 | option == 2 | option == 3)
+                if (option == 1 || option == 2 || option == 3)
                 {
                     string username, password;
                     while (true)
@@ -60,7 +60,7 @@ namespace DomainAssist
                         Console.WriteLine();
                         // The loop keeps asking until both the username and the password are
                         // non-empty.
-                        if (!(string.IsNullOrEmpty(username) | string.IsNullOrEmpty(password)))
+                        if (!(string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password)))
                         {
                             break;
                         }
