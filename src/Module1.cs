@@ -102,7 +102,6 @@ namespace DomainAssist
                 // EndApp ends the process right away.
                 ProjectData.EndApp();
             }
-            return;
         }
         public static void MapNetworkDrive(char driveLetter, string networkPath, string username, string password)
         {
@@ -210,8 +209,7 @@ namespace DomainAssist
             var ping = new Ping();
             var options = new PingOptions();
             options.DontFragment = true;
-            string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
-            byte[] buffer = System.Text.Encoding.ASCII.GetBytes(data);
+            byte[] buffer = Encoding.ASCII.GetBytes("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa");
             // The timeout is in milliseconds, so each attempt waits one second.
             int timeout = 1000;
             PingReply reply;
